@@ -68,7 +68,7 @@ namespace Okey17.Net
             await OpenSocketAsync();
         }
 
-        public async Task LoginEmailAsync(string email, string password, string newUsername, bool create)
+        public async Task LoginEmailAsync(string email, string password, string newUsername = null, bool create = false)
         {
             var session = await client.AuthenticateEmailAsync(email, password, create ? newUsername : null, create);
             Session = session;
@@ -171,7 +171,7 @@ namespace Okey17.Net
             // Lets CheckConnection skip while a connect is in flight instead of opening a second
             // socket.
             connecting = true;
-            try { await s.ConnectAsync(Session, appearOnline: true, timeout: 30); }
+            try { await s.ConnectAsync(Session, appearOnline: true, connectTimeout: 30); }
             finally { connecting = false; }
         }
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Okey17.Core;
 using Okey17.Net;
 
 namespace Okey17.UI
@@ -405,7 +404,7 @@ namespace Okey17.UI
                 info.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;
                 // Copied to a local so each row's button joins its own room id.
                 var id = room.matchId;
-                UiKit.Size(UiKit.Button("Join", row.transform, "Otur", () => net.JoinMatchAsync(id), 26), 160, 64);
+                UiKit.Size(UiKit.Button("Join", row.transform, "Otur", () => net.JoinAsync(id), 26), 160, 64);
             }
         }
 

@@ -211,7 +211,7 @@ namespace Okey17.UI
             // Out-of-range emote codes are dropped so they cannot index past Emotes.Texts.
             if (view == null || m.code < 0 || m.code >= Emotes.Texts.Length) return;
             int seat = RelSeat(m.seat);
-            bubbles[seat].GetComponentInChildren<Text>().text = Emotes.Texts[m.code];
+            bubbles[seat].GetComponentInChildren<Text>(true).text = Emotes.Texts[m.code];
             bubbleAt[seat] = Time.time;
         }
 

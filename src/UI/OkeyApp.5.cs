@@ -144,17 +144,17 @@ namespace Okey17.UI
                 case DragSource.Rack:
                     if (groupDrag != null)
                     {
-                        if (target.kind == DropKind.Rack) { MoveGroup(target.index); break; }
+                        if (target.kind == DropKind.RackSlot) { MoveGroup(target.index); break; }
                         Toast("Per bütün halde sadece ıstakada taşınabilir.", false);
                         break;
                     }
-                    else if (target.kind == DropKind.Rack) DropInRack(item.slot, target.index, target.dropX);
+                    else if (target.kind == DropKind.RackSlot) DropInRack(item.slot, target.index, target.dropX);
                     else if (target.kind == DropKind.Discard) DiscardTile(item.tileId);
                     else if (target.kind == DropKind.Meld) DropOnMeld(target.index, item.tileId, item.slot, target.dropX);
                     break;
 
                 case DragSource.Deck:
-                    if (target.kind == DropKind.Rack && DrawPhase)
+                    if (target.kind == DropKind.RackSlot && DrawPhase)
                     {
                         // The target slot is remembered so the tile coming back from the server
                         // can be placed there.
@@ -164,7 +164,7 @@ namespace Okey17.UI
                     break;
 
                 case DragSource.LeftDiscard:
-                    if (target.kind == DropKind.Rack && DrawPhase)
+                    if (target.kind == DropKind.RackSlot && DrawPhase)
                     {
                         pendingSlot = target.index;
                         // The taken discard is hidden locally until the server's answer arrives.
@@ -473,7 +473,7 @@ namespace Okey17.UI
         {
             yield return new WaitForSecondsRealtime(0.3f);
             // The flip runs only if no further tap has changed the token during the wait.
-            if (token == tapToken) yield return FlipTile(tileId);
+            if (token == tapToken) yield return FlipAnim(tileId);
         }
 
         bool ShowIslek(TileView t) =>

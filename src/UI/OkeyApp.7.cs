@@ -66,6 +66,7 @@ namespace Okey17.UI
         class Tracked
         {
             public RectTransform rt;
+            public RectTransform panel => rt;
             public TileView t;
             public TileArea area;
             public int seat;

@@ -354,12 +354,14 @@ namespace Okey17.UI
             {
                 // A rejoin rebuilds the whole view, which is mid-drag locally, so let that go first.
                 dragging = false;
-                ghost.gameObject.SetActive(false);
+                if (ghost != null) ghost.gameObject.SetActive(false);
                 ShowTable();
                 Toast("Oyun devam ediyor");
             };
             net.Disconnected += reason =>
             {
+                // Signing out or deleting the account drops net before closing; that close is no loss.
+                if (net == null) return;
                 // "kicked" and "replaced" end the session without a retry, so the menu is shown
                 // instead of the reconnect message.
                 if (reason == "kicked" || reason == "replaced")
@@ -406,7 +408,7 @@ namespace Okey17.UI
 
         void SetLoginInteractable(bool on)
         {
-            foreach (var b in loginPanel.GetComponentsInChildren<Button>())
+            foreach (var b in loginPanel.GetComponentsInChildren<Button>(true))
                 b.interactable = on;
         }
 
