@@ -130,6 +130,8 @@ namespace OkeyHost
         {
             var go = Find(target);
             if (go == null || !Pressable(go, target)) return;
+            // Input is handled inside a frame, so the press is timed from a fresh clock.
+            Engine.Frame();
             var e = Pointer(go);
             UnityEngine.InputSystem.Pointer.current.press.isPressed = true;
             e.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(go, e, (h, d) => h.OnPointerDown((PointerEventData)d)) ?? go;
@@ -150,6 +152,7 @@ namespace OkeyHost
             float x = words.Length > 2 && float.TryParse(words[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0f;
             bool hold = words.Contains("hold");
 
+            Engine.Frame();
             var e = Pointer(source);
             var pointer = UnityEngine.InputSystem.Pointer.current;
             pointer.press.isPressed = true;

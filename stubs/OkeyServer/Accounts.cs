@@ -91,6 +91,8 @@ namespace OkeyServer
             var a = ByEmail(email);
             if (a != null)
             {
+                // Registering (create with a username) an address that is taken is a conflict.
+                if (create && username != null) throw ApiError.Conflict("Email is already in use.");
                 if (a.PasswordHash != Hash(password)) throw ApiError.Unauthorized("Invalid credentials.");
                 return a;
             }

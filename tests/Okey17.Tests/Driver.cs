@@ -120,6 +120,28 @@ namespace Okey17.Tests
             return (T)typeof(OkeyApp).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).GetValue(app);
         }
 
+        /// <summary>Runs frames until the task, whose awaits resume on the game's main thread, is done.</summary>
+        public T Await<T>(System.Threading.Tasks.Task<T> task) { Await((System.Threading.Tasks.Task)task); return task.Result; }
+
+        public void Await(System.Threading.Tasks.Task task)
+        {
+            Assert.True(Until(_ => task.IsCompleted, 15), "task did not finish");
+            task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>Another player, signed in through the client's own OkeyNet as the game makes it.</summary>
+        public Okey17.Net.OkeyNet Player(string name)
+        {
+            var parts = Server.Address.Split(':');
+            var client = new Nakama.Client("http", parts[0], int.Parse(parts[1]), "defaultkey", Nakama.UnityWebRequestAdapter.Instance);
+            var net = new Okey17.Net.OkeyNet(client, c => Nakama.ClientExtensions.NewSocket(c));
+            Await(net.LoginAsync(Guid.NewGuid() + ":" + name, name));
+            return net;
+        }
+
+        public int SlotOf(int tileId) => Array.IndexOf(Field<int[]>("slots"), tileId);
+        public Okey17.Net.PlayerView View => Field<Okey17.Net.PlayerView>("view");
+
         public void Dispose() => Host.Exec("quit");
     }
 }

@@ -82,7 +82,9 @@ namespace Okey17.Tests
         {
             using var g = new Game(server);
             var email = g.Register();
-            g.Do("click Logout", "click TabLogin", "click Forgot", $"type ResetFields/Row/Email {email}", "click SendCode");
+            g.Do("click Logout");
+            g.Expect("Çıkış yaptın.");
+            g.Do("click TabLogin", "click Forgot", $"type ResetFields/Row/Email {email}", "click SendCode");
             g.Expect("6 haneli bir kod gönderildi");
             var code = Regex.Match(server.Log, "mail to " + Regex.Escape(email) + ": (\\d{6})").Groups[1].Value;
             g.Do("type ResetFields/Input 000000", "type ResetFields/Input#2 yenisifre99", "click DoReset");
@@ -214,6 +216,7 @@ namespace Okey17.Tests
         {
             using var g = new Game(server);
             var name = g.Guest();
+            NetTests.ResetReporter();
             System.Threading.SynchronizationContext.Current.Post(_ => throw new System.InvalidOperationException("deneme hatası"), null);
             Assert.True(g.Until(_ => server.Log.Contains($"error report from {name.ToLowerInvariant()}") || server.Log.Contains("deneme hatası"), 8));
             Assert.Contains("deneme hatası", server.Log);
