@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Okey17.UI;
 using OkeyHost;
@@ -25,21 +26,27 @@ namespace Okey17.Tests
         readonly StringWriter log = new StringWriter();
         int names;
 
-        public ServerFixture()
+        // Seed 33 deals the starter (the player's seat) runs worth 84 and an okey.
+        public ServerFixture() : this(33) { }
+
+        /// <summary>A server of its own whose shuffle deals what a test needs.</summary>
+        public static ServerFixture WithSeed(int seed) => new ServerFixture(seed);
+
+        ServerFixture(int seed)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Address = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            // Seed 33 deals the starter (the player's seat) runs worth 84 and an okey.
-            (app, Rooms) = Server.Build(new Settings { Url = "http://" + Address, Seed = 33, BotDelayMs = 0, PauseSeconds = 1 }, Print);
-            app.StartAsync().GetAwaiter().GetResult();
+            (app, Rooms) = Server.Build(new Settings { Url = "http://" + Address, Seed = seed, BotDelayMs = 0, PauseSeconds = 1 }, Print);
+            // Off the game's main thread, whose context only frames pump.
+            Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
         }
 
         void Print(string line) { lock (log) log.WriteLine(line); }
         public string Log { get { lock (log) return log.ToString(); } }
         public string NewName(string prefix = "Oyuncu") => prefix + Interlocked.Increment(ref names);
-        public void Dispose() => app.StopAsync().GetAwaiter().GetResult();
+        public void Dispose() => Task.Run(() => app.StopAsync()).GetAwaiter().GetResult();
     }
 
     [CollectionDefinition("game")]

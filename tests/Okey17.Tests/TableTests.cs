@@ -251,6 +251,46 @@ namespace Okey17.Tests
         }
 
         [Fact]
+        public void FinishingDiscard_EndsTheHandWithTheFinisher()
+        {
+            // Seed 48028: Y9-Y12, three 5s, three 6s, three 2s, the okey (R11, tile 47) and R13 (tile 51).
+            using var seeded = ServerFixture.WithSeed(48028);
+            using var g = new Game(seeded);
+            var name = g.Guest();
+            g.PlayWithBots();
+            g.Do("click ArrSeri");
+            g.Expect("OpenSeri [Seri Aç / 81]");
+            g.Do("click OpenSeri");
+            g.Expect("Seri açtı");
+            var run = g.View.melds.First(m => m.tiles.Length == 4);
+            g.Do($"drag Tile_47 Meld_{run.id}");
+            g.Expect("Bitirmek için son taşı buraya at");
+            g.Do("drag Tile_51 FinishSpot");
+            g.Expect(name + " bitti.");
+            Assert.Equal(51, g.View.finishTile.id);
+        }
+
+        [Fact]
+        public void PairLayOff_OntoAPairOpeningAndUndo()
+        {
+            // Seed 1484: pairs of Y4 (tiles 6, 7), Y10, Y11 and the two fake okeys.
+            using var seeded = ServerFixture.WithSeed(1484);
+            using var g = new Game(seeded);
+            g.Guest();
+            g.PlayWithBots();
+            g.Do("click ArrCift");
+            g.Expect("Çift Diz: toplam 68");
+            g.Do($"click Tile_{new[] { 6, 7 }.OrderBy(g.SlotOf).First()}/Value/Hit");
+            g.Expect("OpenCift [Çift Aç / 60]");
+            g.Do("click OpenCift");
+            g.Expect("Çift açtı");
+            g.Do($"drag Tile_6 Meld_{g.View.melds[0].id}");
+            Assert.True(g.Until(_ => g.View.melds.Length == 4 && g.View.canUndo));
+            g.Do("click Return");
+            Assert.True(g.Until(_ => g.View.melds.Length == 3 && g.View.hand.Any(t => t.id == 6)));
+        }
+
+        [Fact]
         public void AutoArrange_LaysOutSeriAndCift()
         {
             using var g = AtTable();
