@@ -128,15 +128,19 @@ namespace OkeyHost
 
         void Press(string target, bool hold)
         {
+            // Input is handled inside a frame, so the press is timed from a fresh clock; the target
+            // is looked up after it, as that frame may redraw it.
+            Engine.Frame();
             var go = Find(target);
             if (go == null || !Pressable(go, target)) return;
-            // Input is handled inside a frame, so the press is timed from a fresh clock.
-            Engine.Frame();
             var e = Pointer(go);
             UnityEngine.InputSystem.Pointer.current.press.isPressed = true;
             e.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(go, e, (h, d) => h.OnPointerDown((PointerEventData)d)) ?? go;
             Wait(hold ? DragItem.HoldSeconds + 0.1 : FrameSeconds);
             UnityEngine.InputSystem.Pointer.current.press.isPressed = false;
+            // A tap is one gesture: if a redraw replaced the object meanwhile, it lands on the new one.
+            if (go == null && (go = Find(target)) == null) return;
+            if (e.pointerPress == null) e.pointerPress = go;
             ExecuteEvents.Execute<IPointerUpHandler>(e.pointerPress, e, (h, d) => h.OnPointerUp((PointerEventData)d));
             ExecuteEvents.ExecuteHierarchy<IPointerClickHandler>(go, e, (h, d) => h.OnPointerClick((PointerEventData)d));
         }
@@ -146,18 +150,20 @@ namespace OkeyHost
         {
             var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length < 2) { Say("drag KAYNAK HEDEF [x] [hold]"); return; }
+            Engine.Frame();
             var source = Find(words[0]);
             var target = Find(words[1]);
             if (source == null || target == null) return;
             float x = words.Length > 2 && float.TryParse(words[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0f;
             bool hold = words.Contains("hold");
 
-            Engine.Frame();
             var e = Pointer(source);
             var pointer = UnityEngine.InputSystem.Pointer.current;
             pointer.press.isPressed = true;
             e.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(source, e, (h, d) => h.OnPointerDown((PointerEventData)d)) ?? source;
             Wait(hold ? DragItem.HoldSeconds + 0.1 : FrameSeconds);
+            // As with a tap, a redraw meanwhile hands the gesture to the new objects.
+            if (source == null && (source = Find(words[0])) == null || target == null && (target = Find(words[1])) == null) return;
             e.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(source);
             e.dragging = true;
             ExecuteEvents.Execute<IBeginDragHandler>(e.pointerDrag, e, (h, d) => h.OnBeginDrag((PointerEventData)d));

@@ -597,7 +597,7 @@ namespace OkeyServer
                 avatar = seats[i].Acct?.Avatar ?? 0, userId = seats[i].Acct?.Id ?? "",
             }).ToArray(),
             melds = melds.ToArray(), highestOpening = highestOpening, penalties = new PenaltyView[0], totals = totals,
-            canUndo = undo.Count > 0 && current == you, sheet = sheet.ToArray(), log = log.ToArray(),
+            canUndo = undo.Count > 0 && phase == "playing" && current == you, sheet = sheet.ToArray(), log = log.ToArray(),
         });
     }
 }

@@ -1,5 +1,4 @@
 // One test a job of the menus, through OkeyApp as the host drives it against the server stand-in.
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -35,8 +34,8 @@ namespace Okey17.Tests
         {
             using var g = new Game(server);
             var email = g.Register();
-            Assert.Contains(Path.GetFileName(g.Prefs), g.Prefs);
-            g.Expect("Quick [Hızlı Oyna]");
+            g.Expect("10,000 çip");
+            Assert.Equal(email, UnityEngine.PlayerPrefs.GetString("email"));
         }
 
         [Fact]
@@ -202,7 +201,6 @@ namespace Okey17.Tests
             using var g = new Game(server);
             g.Guest();
             g.Do("click Settings", "click Sound");
-            var before = g.Output.Length;
             g.Do("click Sound");
             g.ExpectOutput("sound: clack0");
             g.Do("click Sound");

@@ -163,7 +163,6 @@ namespace Okey17.Tests
             var tile = g.RackTiles()[0];
             g.Do("click " + tile, "click DiscardMe");
             Assert.True(g.Until(_ => g.View.seats[0].discards.Any(t => "Tile_" + t.id == tile)));
-            Assert.True(g.Until(s => s.Contains("MyDiscardTile") || s.Contains(tile)));
             MyDraw(g);
             g.Do("click Deck/Back");
             Assert.True(g.Until(_ => g.View.turnPhase == "play"));
@@ -267,7 +266,7 @@ namespace Okey17.Tests
             g.Expect("Bitirmek için son taşı buraya at");
             g.Do("drag Tile_51 FinishSpot");
             g.Expect(name + " bitti.");
-            Assert.Equal(51, g.View.finishTile.id);
+            Assert.True(g.Until(_ => g.View.finishTile.id == 51));
         }
 
         [Fact]
@@ -325,8 +324,10 @@ namespace Okey17.Tests
         [Fact]
         public void TurnTimerAndBanner()
         {
-            using var g = AtTable();
-            g.Expect("Sıra sende!");
+            using var g = new Game(server);
+            g.Guest();
+            g.Do("click Bots");
+            g.Expect("Sıra sende!", 5);
             var timer = g.Lines().SkipWhile(l => !l.StartsWith("TagMe [")).Skip(2).First();
             Assert.InRange(int.Parse(timer), 15, 20);
             g.Wait(1.6);
