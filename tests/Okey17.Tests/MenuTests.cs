@@ -216,8 +216,7 @@ namespace Okey17.Tests
             var name = g.Guest();
             NetTests.ResetReporter();
             System.Threading.SynchronizationContext.Current.Post(_ => throw new System.InvalidOperationException("deneme hatası"), null);
-            Assert.True(g.Until(_ => server.Log.Contains($"error report from {name.ToLowerInvariant()}") || server.Log.Contains("deneme hatası"), 8));
-            Assert.Contains("deneme hatası", server.Log);
+            Assert.True(g.Until(_ => server.Log.Contains($"error report from {name}: InvalidOperationException: deneme hatası"), 8), server.Log);
         }
     }
 }
