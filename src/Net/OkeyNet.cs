@@ -10,7 +10,8 @@ namespace Okey17.Net
 {
     /// <summary>
     /// Client-side wrapper over one Nakama session and one realtime socket. It tracks the current
-    /// match and matchmaking ticket, and reconnects on its own unless CloseAsync was called.
+    /// match and matchmaking ticket, and reconnects on its own until CloseAsync is called; a new
+    /// login clears that.
     /// </summary>
     public class OkeyNet
     {
@@ -64,12 +65,14 @@ namespace Okey17.Net
         public async Task LoginAsync(string deviceId, string username)
         {
             this.deviceId = deviceId; this.username = username;
+            closing = false;
             await AuthenticateDeviceAsync();
             await OpenSocketAsync();
         }
 
         public async Task LoginEmailAsync(string email, string password, string newUsername = null, bool create = false)
         {
+            closing = false;
             var session = await client.AuthenticateEmailAsync(email, password, create ? newUsername : null, create);
             Session = session;
             await OpenSocketAsync();
@@ -77,6 +80,7 @@ namespace Okey17.Net
 
         public async Task RestoreAsync(string authToken, string refreshToken)
         {
+            closing = false;
             Session = Nakama.Session.Restore(authToken, refreshToken);
             if (Session == null) throw new Exception("kayıtlı oturum okunamadı");
             await RefreshIfNeededAsync();

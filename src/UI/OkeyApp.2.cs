@@ -404,7 +404,7 @@ namespace Okey17.UI
                 info.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;
                 // Copied to a local so each row's button joins its own room id.
                 var id = room.matchId;
-                UiKit.Size(UiKit.Button("Join", row.transform, "Otur", () => net.JoinAsync(id), 26), 160, 64);
+                UiKit.Size(UiKit.Button("Join", row.transform, "Otur", async () => await Try(() => net.JoinAsync(id), "Masaya oturuluyor...", "Masaya girilemedi: "), 26), 160, 64);
             }
         }
 
@@ -427,7 +427,7 @@ namespace Okey17.UI
             UiKit.Button("Copy", btns, "Kodu Kopyala", () =>
             {
                 // Does nothing when no room or code is known, so the clipboard is left unchanged.
-                if (view?.room == null || view.room.code == "") return;
+                if (string.IsNullOrEmpty(view?.room?.code)) return;
                 GUIUtility.systemCopyBuffer = view.room.code;
                 Toast("Masa kodu kopyalandı.", false);
             }, 26);

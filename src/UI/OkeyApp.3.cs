@@ -233,7 +233,7 @@ namespace Okey17.UI
             var rows = view.sheet ?? new SheetRow[0];
             // This key covers every row label and value plus the seat usernames. If none of them
             // changed, the table is not rebuilt, which also keeps the scroll position.
-            var key = rows.Length + "|" + string.Join(",", rows.Select(r => r.label + string.Join(".", r.values)))
+            var key = rows.Length + "|" + string.Join(",", rows.Select(r => r.label + string.Join(".", r.values ?? new int[0])))
                 + "|" + string.Join(",", view.seats.Select(s => s.username));
             if (key == scoreKey) return;
             scoreKey = key;

@@ -448,8 +448,8 @@ namespace Okey17.UI
             // as it, so it cannot be trusted as an id and risks 409 on a clash.
             var device = PlayerPrefs.GetString("device", "");
             if (device == "") { device = System.Guid.NewGuid().ToString(); PlayerPrefs.SetString("device", device); }
-            // The custom id is the device id and name joined by a colon, e.g. "<guid>:Oyuncu123".
-            await LoginWith(() => net.LoginAsync(device + ":" + name, name), "Bağlanıyor...");
+            // The name is only asked for when the account is first made; a later name leaves it as is.
+            await LoginWith(() => net.LoginAsync(device, name), "Bağlanıyor...");
         }
 
         static string CheckUsername(string n)
@@ -560,7 +560,8 @@ namespace Okey17.UI
             net = null;
             view = null;
             myProfile = null;
-            if (n != null) await n.LogoutAsync();
+            // A failed close is only logged, so the login screen still opens.
+            if (n != null) { try { await n.LogoutAsync(); } catch (System.Exception e) { Debug.LogWarning(e); } }
             ShowLogin("Çıkış yaptın.");
         }
     }

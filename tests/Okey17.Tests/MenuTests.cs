@@ -25,8 +25,13 @@ namespace Okey17.Tests
         public void GuestSignIn_OpensTheMenuWithTheStartingChips()
         {
             using var g = new Game(server);
-            g.Guest();
+            var name = g.Guest();
             g.Expect("10,000 çip");
+            // Another name on the same device signs in to the same guest account.
+            g.Do("click Logout");
+            g.Expect("Çıkış yaptın.");
+            g.Do("click TabGuest", $"type GuestFields/Input {server.NewName()}", "click DoGuest");
+            g.Expect("Hoş geldin, " + name + "!");
         }
 
         [Fact]

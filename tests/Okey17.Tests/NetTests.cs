@@ -135,6 +135,11 @@ namespace Okey17.Tests
             sockets.Last().Raise("Closed", "kapandı");
             Assert.Empty(attempts);
             Assert.Equal("kapandı", lost);
+
+            // Signing in again on the same instance reconnects once more.
+            await net.LoginAsync("cihaz", "Oyuncu1");
+            sockets.Last().Raise("Closed", "ağ koptu");
+            Assert.Single(attempts);
         }
 
         [Fact]

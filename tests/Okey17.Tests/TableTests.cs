@@ -319,6 +319,10 @@ namespace Okey17.Tests
             g.Do("click Score/Close", "click Log");
             g.Expect("masaya oturdu");
             g.ExpectOutput("[17 Okey] ---- 1. el başladı ----");
+            // A row with no values counts as zeros.
+            g.View.sheet = new[] { new SheetRow { hand = 0, label = "açtı", seat = 0 } };
+            g.Do("click Score");
+            g.Expect("açtı");
         }
 
         [Fact]
