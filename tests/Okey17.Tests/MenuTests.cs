@@ -1,6 +1,11 @@
 // One test a job of the menus, through OkeyApp as the host drives it against the server stand-in.
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Nakama;
+using Okey17.Net;
+using Okey17.UI;
 using Xunit;
 
 namespace Okey17.Tests
@@ -67,10 +72,10 @@ namespace Okey17.Tests
         [Fact]
         public void SignOut_ForgetsTheSession()
         {
-            string prefs;
+            string name, prefs;
             using (var first = new Game(server))
             {
-                first.Guest();
+                name = first.Guest();
                 first.Do("click Logout");
                 first.Expect("Çıkış yaptın.");
                 prefs = first.Prefs;
@@ -79,6 +84,17 @@ namespace Okey17.Tests
             g.Wait(1);
             Assert.DoesNotContain("Hoş geldin", g.Screen);
             Assert.Contains("TabLogin [Giriş Yap]", g.Screen);
+            // A socket that fails to close still lets the player out.
+            g.Guest(name);
+            var socket = Fake<ISocket>.Make();
+            socket.On["CloseAsync"] = _ => Task.FromException(new System.Exception("kapanamadı"));
+            var client = Fake<IClient>.Make();
+            client.On["AuthenticateDeviceAsync"] = _ => Task.FromResult(g.Field<OkeyNet>("net").Session);
+            var failing = new OkeyNet(client.It, _ => socket.It);
+            g.Await(failing.LoginAsync("cihaz", "ad"));
+            typeof(OkeyApp).GetField("net", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(UnityEngine.Object.FindAnyObjectByType<OkeyApp>(), failing);
+            g.Do("click Logout");
+            g.Expect("Çıkış yaptın.");
         }
 
         [Fact]
