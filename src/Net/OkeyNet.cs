@@ -337,21 +337,21 @@ namespace Okey17.Net
             return socket.SendMatchStateAsync(MatchId, op, body == null ? "{}" : Serialize(body));
         }
 
-        public Task Draw() => Send(1);
-        public Task TakeDiscard() => Send(2);
-        public Task ReturnDiscard() => Send(3);
-        public Task UndoLayOff() => Send(15);
-        public Task Open(string type, MeldReq[] melds) => Send(4, new OpenReq { type = type, melds = melds });
-        public Task AddMeld(MeldReq meld) => Send(5, meld);
-        public Task LayOff(int meldId, int[] tileIds, string side) => Send(6, new LayOffReq { meldId = meldId, tileIds = tileIds, side = side });
-        public Task LayOffPair(int targetSeat, int[] tileIds) => Send(7, new LayOffPairReq { targetSeat = targetSeat, tileIds = tileIds });
-        public Task SwapOkey(int meldId, int tileId) => Send(8, new SwapReq { meldId = meldId, tileId = tileId });
-        public Task Discard(int tileId) => Send(9, new DiscardReq { tileId = tileId });
-        public Task Arrange(string type) => Send(10, new ArrangeReq { type = type });
-        public Task Emote(int code) => Send(11, new EmoteReq { code = code });
-        public Task FillBots() => Send(12);
-        public Task Rematch() => Send(13);
-        public Task ChangeSeat(int seat) => Send(14, new SeatReq { seat = seat });
+        public Task Draw() => Send(Op.Draw);
+        public Task TakeDiscard() => Send(Op.TakeDiscard);
+        public Task ReturnDiscard() => Send(Op.ReturnDiscard);
+        public Task UndoLayOff() => Send(Op.UndoLayOff);
+        public Task Open(string type, MeldReq[] melds) => Send(Op.Open, new OpenReq { type = type, melds = melds });
+        public Task AddMeld(MeldReq meld) => Send(Op.AddMeld, meld);
+        public Task LayOff(int meldId, int[] tileIds, string side) => Send(Op.LayOff, new LayOffReq { meldId = meldId, tileIds = tileIds, side = side });
+        public Task LayOffPair(int targetSeat, int[] tileIds) => Send(Op.LayOffPair, new LayOffPairReq { targetSeat = targetSeat, tileIds = tileIds });
+        public Task SwapOkey(int meldId, int tileId) => Send(Op.SwapOkey, new SwapReq { meldId = meldId, tileId = tileId });
+        public Task Discard(int tileId) => Send(Op.Discard, new DiscardReq { tileId = tileId });
+        public Task Arrange(string type) => Send(Op.Arrange, new ArrangeReq { type = type });
+        public Task Emote(int code) => Send(Op.Emote, new EmoteReq { code = code });
+        public Task FillBots() => Send(Op.FillBots);
+        public Task Rematch() => Send(Op.Rematch);
+        public Task ChangeSeat(int seat) => Send(Op.ChangeSeat, new SeatReq { seat = seat });
 
         void OnMatchState(IMatchState m)
         {
@@ -363,12 +363,12 @@ namespace Okey17.Net
                 // Unknown opcodes are ignored.
                 switch (m.OpCode)
                 {
-                    case 100: StateReceived?.Invoke(Read<PlayerView>(json)); break;
-                    case 101: ErrorReceived?.Invoke(Read<ErrorMsg>(json).message); break;
-                    case 102: HandEnded?.Invoke(Read<HandEndMsg>(json)); break;
-                    case 103: GameEnded?.Invoke(Read<GameEndMsg>(json)); break;
-                    case 104: ArrangementReceived?.Invoke(Read<ArrangementMsg>(json)); break;
-                    case 105: EmoteReceived?.Invoke(Read<EmoteMsg>(json)); break;
+                    case Op.State: StateReceived?.Invoke(Read<PlayerView>(json)); break;
+                    case Op.Error: ErrorReceived?.Invoke(Read<ErrorMsg>(json).message); break;
+                    case Op.HandEnd: HandEnded?.Invoke(Read<HandEndMsg>(json)); break;
+                    case Op.GameEnd: GameEnded?.Invoke(Read<GameEndMsg>(json)); break;
+                    case Op.Arrangement: ArrangementReceived?.Invoke(Read<ArrangementMsg>(json)); break;
+                    case Op.EmoteSeen: EmoteReceived?.Invoke(Read<EmoteMsg>(json)); break;
                 }
             }
             catch (Exception e) { NetworkError?.Invoke(new Exception($"Mesaj okunamadı (op {m.OpCode}): {json}", e)); }

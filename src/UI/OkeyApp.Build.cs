@@ -146,7 +146,7 @@ namespace Okey17.UI
             UiKit.Anchor(lip.rectTransform, 0, 0.485f, 1, 0.515f);
             rackGrid = UiKit.Anchor(UiKit.Rect("Slots", rack.transform), 0, 0, 1, 1);
             var grid = rackGrid.gameObject.AddComponent<GridLayoutGroup>();
-            grid.cellSize = new Vector2(88, 162);
+            grid.cellSize = new Vector2(TileW, TileH);
             grid.spacing = new Vector2(2, 8);
             grid.padding = new RectOffset(18, 18, 8, 8);
             grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
@@ -154,8 +154,7 @@ namespace Okey17.UI
             grid.constraintCount = PerRow;
             grid.childAlignment = TextAnchor.MiddleCenter;
 
-            // ScoreLabelW is used here as the top anchor fraction of the button column.
-            var left = UiKit.Anchor(UiKit.Rect("LeftButtons", content), 0.005f, 0.02f, 0.123f, ScoreLabelW);
+            var left = UiKit.Anchor(UiKit.Rect("LeftButtons", content), 0.005f, 0.02f, 0.123f, 0.32f);
             var leftBtn = left.gameObject.AddComponent<VerticalLayoutGroup>();
             leftBtn.spacing = 10;
             leftBtn.childControlWidth = leftBtn.childControlHeight = true;
@@ -163,7 +162,7 @@ namespace Okey17.UI
             arrangeSeriBtn = UiKit.Button("ArrSeri", left, "Seri Diz", () => net.Arrange("seri"), 22);
             arrangeCiftBtn = UiKit.Button("ArrCift", left, "Çift Diz", () => net.Arrange("cift"), 22);
 
-            var right = UiKit.Anchor(UiKit.Rect("RightButtons", content), 0.877f, 0.02f, 0.995f, ScoreLabelW);
+            var right = UiKit.Anchor(UiKit.Rect("RightButtons", content), 0.877f, 0.02f, 0.995f, 0.32f);
             var rightBtn = right.gameObject.AddComponent<VerticalLayoutGroup>();
             rightBtn.spacing = 10;
             rightBtn.childControlWidth = rightBtn.childControlHeight = true;
@@ -314,8 +313,7 @@ namespace Okey17.UI
             // Oyun bitti
             var game = UiKit.PanelBox("GameEnd", root, new Color(0.05f, 0.12f, 0.2f, 0.96f));
             UiKit.Anchor(game.rectTransform, 0.25f, 0.15f, 0.75f, 0.85f);
-            // SlotCount is used here as the font size of the game-end text.
-            gameEndText = UiKit.Label("Text", game.transform, "", SlotCount, TextAnchor.UpperCenter);
+            gameEndText = UiKit.Label("Text", game.transform, "", 30, TextAnchor.UpperCenter);
             UiKit.Anchor(gameEndText.rectTransform, 0.05f, 0.42f, 0.95f, 0.95f);
             UiKit.Anchor(UiKit.Button("HandTable", game.transform, "Son Elin Tablosu",
                 OpenHandEndReview, 24).GetComponent<RectTransform>(), 0.25f, 0.30f, 0.75f, 0.40f);

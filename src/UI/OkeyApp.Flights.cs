@@ -11,7 +11,7 @@ namespace Okey17.UI
 {
     public partial class OkeyApp : MonoBehaviour
     {
-        private readonly int[] slots = Enumerable.Repeat(-1, 30).ToArray(); 
+        private readonly int[] slots = Enumerable.Repeat(-1, SlotCount).ToArray(); 
         private int pendingSlot = -1;                
         private int selectedTile = -1;
         private List<TileLogic.RackGroup> rackGroups = new List<TileLogic.RackGroup>();

@@ -414,7 +414,7 @@ namespace Okey17.UI
             var panel = UiKit.PanelBox("Room", root, UiKit.Panel);
             UiKit.Anchor(panel.rectTransform, 0.2f, 0.1f, 0.8f, 0.9f);
             roomPanel = panel.gameObject;
-            Column(panel, 40, SlotCount, 16);
+            Column(panel, 40, 30, 16);
             roomTitle = UiKit.Label("Title", panel.transform, "", 40, TextAnchor.MiddleCenter, UiKit.Accent);
             UiKit.Bold(roomTitle);
             UiKit.Size(roomTitle, 0, 60);

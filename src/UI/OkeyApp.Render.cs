@@ -57,7 +57,7 @@ namespace Okey17.UI
                 // draggable or clickable here.
                 Image back = TileBack(deckSlot);
                 UiKit.Anchor(back.rectTransform, 0, 0, 1, 1);
-                Text deckCountLabel = UiKit.Label("Count", back.transform, v.deckCount.ToString(), SlotCount,
+                Text deckCountLabel = UiKit.Label("Count", back.transform, v.deckCount.ToString(), 30,
                     TextAnchor.MiddleCenter, new Color(0.3f, 0.3f, 0.3f));
                 UiKit.Anchor(deckCountLabel.rectTransform, 0, 0, 1, 1);
                 UiKit.Bold(deckCountLabel);
@@ -339,7 +339,7 @@ namespace Okey17.UI
                 avatarImg.rectTransform.anchorMin = avatarImg.rectTransform.anchorMax = new Vector2(0, 1);
                 avatarImg.rectTransform.anchoredPosition = new Vector2(22, -22);
                 Text ownerName = UiKit.Label("Name", owner.transform, SeatName(seat), 18, TextAnchor.MiddleLeft, null);
-                UiKit.Anchor(ownerName.rectTransform, ScoreLabelW, 0.5f, 0.98f, 0.98f);
+                UiKit.Anchor(ownerName.rectTransform, 0.32f, 0.5f, 0.98f, 0.98f);
                 UiKit.Bold(ownerName);
                 ownerName.horizontalOverflow = HorizontalWrapMode.Overflow; // uzun takma ad satıra bölünmez
                 UiKit.Anchor(UiKit.Label("Kind", owner.transform, $"{opened} · {points}", 17, TextAnchor.MiddleLeft, UiKit.Accent).rectTransform,
