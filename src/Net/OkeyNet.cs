@@ -73,8 +73,7 @@ namespace Okey17.Net
         public async Task LoginEmailAsync(string email, string password, string newUsername = null, bool create = false)
         {
             closing = false;
-            var session = await client.AuthenticateEmailAsync(email, password, create ? newUsername : null, create);
-            Session = session;
+            Session = await client.AuthenticateEmailAsync(email, password, create ? newUsername : null, create);
             await OpenSocketAsync();
         }
 

@@ -327,7 +327,7 @@ namespace Okey17.UI
 
         async void OnCreateRoom()
         {
-            await Try(async () => await net.CreateRoomAsync(settings, createPrivate), "Masa kuruluyor...", "Masa kurulamadı: ");
+            await Try(() => net.CreateRoomAsync(settings, createPrivate), "Masa kuruluyor...", "Masa kurulamadı: ");
         }
 
         async void OnJoinCode()

@@ -116,10 +116,9 @@ namespace Okey17.UI
             // Nothing is being dragged, so the release timer is reset.
             if (ghost == null && groupGhost.Count == 0) { pointerUpSince = -1f; return; }
 
-            bool pointerDown = true;
             var pointer = UnityEngine.InputSystem.Pointer.current;
             var touchscreen = UnityEngine.InputSystem.Touchscreen.current;
-            pointerDown = (pointer != null && pointer.press.isPressed)
+            bool pointerDown = (pointer != null && pointer.press.isPressed)
                 || (touchscreen != null && touchscreen.touches.Any(t => t.press.isPressed));
 
             // Bıraktığımızı düşün en az ~0.25 sn sonra sürükleme hâlâ hayalette duruyorsa bırak.
@@ -566,8 +565,7 @@ namespace Okey17.UI
 
         Image TileBack(Transform parent)
         {
-            var panel = UiKit.Round(UiKit.Box("Back", parent, new Color32(240, 230, 204, 255)), 9f);
-            var img = UiKit.Shade(panel, 3f, 0.35f);
+            var img = UiKit.Shade(UiKit.Round(UiKit.Box("Back", parent, new Color32(240, 230, 204, 255)), 9f), 3f, 0.35f);
             var outline = img.gameObject.AddComponent<Outline>();
             outline.effectColor = new Color(0, 0, 0, 0.4f);
             outline.effectDistance = new Vector2(2, -2);

@@ -30,7 +30,7 @@ namespace Okey17.UI
 
             // Avatar + başlık (her zaman görünür).
             var head = UiKit.Rect("Head", profileContent);
-            ((HorizontalOrVerticalLayoutGroup)UiKit.HRow(head, 20f)).childForceExpandHeight = false;
+            UiKit.HRow(head, 20f).childForceExpandHeight = false;
             UiKit.Size(head, 0f, 120f);
             UiKit.Avatar(head, chosenAvatar, p.displayName, 110f);
             UiKit.Label("Name", head, $"<b>{p.displayName}</b>\n<size=22>@{p.username} · {p.chips:N0} çip</size>")
@@ -47,8 +47,7 @@ namespace Okey17.UI
 
             if (p.self)
             {
-                InputField name = null;
-                name = Field(profileContent, "Görünen ad", p.displayName, "3-16 karakter");
+                var name = Field(profileContent, "Görünen ad", p.displayName, "3-16 karakter");
                 UiKit.Size(UiKit.Label("AvatarLabel", profileContent, "Avatar rengi", 22), 0f, 28f);
 
                 var avatars = UiKit.Rect("Avatars", profileContent);

@@ -98,7 +98,7 @@ namespace Okey17.UI
                 // Every other graphic in the deck slot stops catching rays so that drops and taps
                 // reach this spot rather than the deck back.
                 foreach (Graphic g in deckSlot.GetComponentsInChildren<Graphic>())
-                    if (g != (Graphic)slot) g.raycastTarget = false;
+                    if (g != slot) g.raycastTarget = false;
             }
 
             // Yığının üstünde son atılan taş — bitiş atışının kendisi zaten orada belirir.

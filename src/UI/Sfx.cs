@@ -155,7 +155,7 @@ namespace Okey17.UI
         /// <summary>
         /// Converts seconds to a sample count, e.g. 0.09 s → 3969 samples.
         /// </summary>
-        static int Sec(float s) => Mathf.RoundToInt(s * (float)Rate);
+        static int Sec(float s) => Mathf.RoundToInt(s * Rate);
 
         static float[] Buffer(float seconds) => new float[Sec(seconds)];
 
