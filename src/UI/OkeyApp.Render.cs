@@ -26,12 +26,12 @@ namespace Okey17.UI
             if (dragging) { renderPending = true; return; } // sürüklenirken içerik dibinden çizilmez
             // Tile positions must be captured before rendered is cleared and the old widgets are
             // destroyed, otherwise AnimateChanges at the end has no start points to fly from.
-            CaptureFlights(); // ayrılan taşların nereye uçacağına dair çizim ölmeden önce (R24)
+            CaptureFlights(); // ayrılan taşların nereye uçacağına dair çizim ölmeden önce
             rendered.Clear();
             PlayerView v = view;
             // A static flag shared by every TileWidget, so it has to be set before any tile below
             // is created in this pass.
-            TileWidget.MarkJokers = v.config.assisted; // okey işareti yalnız yardımlıda (R29)
+            TileWidget.MarkJokers = v.config.assisted; // okey işareti yalnız yardımlıda
             Dictionary<int, TileView> byId = HandById();
             // Groups are recomputed every pass, even when the rack itself is reused, because
             // RenderRack and the seri/çift totals below read rackGroups.
@@ -62,7 +62,7 @@ namespace Okey17.UI
                 UiKit.Anchor(deckCountLabel.rectTransform, 0, 0, 1, 1);
                 UiKit.Bold(deckCountLabel);
                 back.color = DrawPhase
-                    ? UiKit.TileSelected : new Color32(240, 230, 204, 255); // krem (R28)
+                    ? UiKit.TileSelected : new Color32(240, 230, 204, 255); // krem
                 DragItem drag = back.gameObject.AddComponent<DragItem>();
                 drag.source = DragSource.Deck;
                 // canDrag and clicked read DrawPhase when the event fires rather than when the
@@ -92,7 +92,7 @@ namespace Okey17.UI
                 DropTarget target = slot.gameObject.AddComponent<DropTarget>();
                 target.kind = DropKind.Discard;
                 target.dropped = OnDropped;
-                Button finishButton = slot.gameObject.AddComponent<Button>(); // R40 dokunarak at
+                Button finishButton = slot.gameObject.AddComponent<Button>(); // dokunarak at
                 finishButton.targetGraphic = slot;
                 finishButton.onClick.AddListener(OnDiscardSlotClicked);
                 // Every other graphic in the deck slot stops catching rays so that drops and taps
@@ -118,7 +118,7 @@ namespace Okey17.UI
             deckCountText.text = endDiscard ? "Bitirmek için son taşı buraya at"
                 : DrawPhase ? "Çekmek için sürükle" : "Deste";
 
-            // Oyuncu listesi — sol üst (R24)
+            // Oyuncu listesi — sol üst
             for (int seat = 0; seat < 4; seat++)
             {
                 SeatView sv = v.seats[seat];
@@ -145,7 +145,7 @@ namespace Okey17.UI
                 RectTransform discardSlot = discardSlots[relative];
                 UiKit.Clear(discardSlot);
 
-                // Rule 5 — yalnız son atılan taş gösterilir. Kendi son atışımız sunucu
+                // Yalnız son atılan taş gösterilir. Kendi son atışımız sunucu
                 // yanıtı gelmeden burada gösterilir.
                 TileView[] row = v.seats[seat].discards;
                 TileView last = row.Length > 0 ? row[row.Length - 1] : null;
@@ -159,7 +159,7 @@ namespace Okey17.UI
                 UiKit.Anchor(tile.rectTransform, 0, 0, 1, 1);
                 Track(tile, last, TileArea.Discard, seat);
 
-                // Yalnız solundaki (son atılan taş) alınabilir (Rule 5)
+                // Yalnız solundaki (son atılan taş) alınabilir
                 if (relative == 3)
                 {
                     // In hardcore mode the side tile is never treated as işlek; otherwise a joker
@@ -241,7 +241,7 @@ namespace Okey17.UI
             arrangeCiftBtn.gameObject.SetActive(v.config.assisted);
             // Runs last so that every new widget exists and has been tracked before flights are
             // computed.
-            AnimateChanges(); // uçuşlar Render'ın sonunda, tüm çizim biterken (R24)
+            AnimateChanges(); // uçuşlar Render'ın sonunda, tüm çizim biterken
         }
 
         /// <summary>
@@ -312,7 +312,7 @@ namespace Okey17.UI
                 row.raycastTarget = false;
 
                 // Çift açan oyuncunun satırının tamamı bırakma alanıdır; taş ilk çifte
-                // yönlendirilir (R33).
+                // yönlendirilir.
                 if (v.seats[seat].opened == "cift")
                 {
                     row.raycastTarget = true;
@@ -323,7 +323,7 @@ namespace Okey17.UI
                     target.index = rowMelds[0].id;
                     target.dropped = OnDropped;
                     int firstId = rowMelds[0].id;
-                    Button pairButton = row.gameObject.AddComponent<Button>(); // R40 dokunarak ekle
+                    Button pairButton = row.gameObject.AddComponent<Button>(); // dokunarak ekle
                     pairButton.targetGraphic = row;
                     pairButton.onClick.AddListener(() => OnMeldClicked(firstId));
                 }
@@ -347,8 +347,8 @@ namespace Okey17.UI
                 foreach (MeldView meld in rowMelds)
                 {
                     Image content = UiKit.Shade(UiKit.Round(UiKit.Box("Meld_" + meld.id, row.transform,
-                        addable ? UiKit.TrayLight : UiKit.Tray), 10), 3, 0.35f); // taş dizilerinin zemini (R34✓)
-                    content.sprite = UiKit.Wood18; content.type = Image.Type.Tiled; // ahşap göz (R34✓)
+                        addable ? UiKit.TrayLight : UiKit.Tray), 10), 3, 0.35f); // taş dizilerinin zemini
+                    content.sprite = UiKit.Wood18; content.type = Image.Type.Tiled; // ahşap göz
                     if (addable)
                     {
                         Outline glow = content.gameObject.AddComponent<Outline>();
@@ -366,14 +366,14 @@ namespace Okey17.UI
                         image.raycastTarget = false; // dizi taşları ızgara sayılmaz
                         Track(image, tile, TileArea.Meld, seat);
                     }
-                    // Her dizi ayrı bırakma alanıdır (Rule 36).
+                    // Her dizi ayrı bırakma alanıdır.
                     DropTarget target = content.gameObject.AddComponent<DropTarget>();
                     target.kind = DropKind.Meld;
                     target.index = meld.id;
                     target.dropped = OnDropped;
                     // The id is copied into a local so each listener captures its own meld.
                     int meldId = meld.id;
-                    Button tap = content.gameObject.AddComponent<Button>(); // R40 dokunarak ekle
+                    Button tap = content.gameObject.AddComponent<Button>(); // dokunarak ekle
                     tap.targetGraphic = content;
                     tap.onClick.AddListener(() => OnMeldClicked(meldId));
                 }
@@ -389,7 +389,7 @@ namespace Okey17.UI
             for (int i = 0; i < SlotCount; i++)
             {
                 // Nearly transparent but not zero alpha, so the empty slot still catches drops.
-                Image slot = UiKit.Box("Slot_" + i, rackGrid, new Color(1, 1, 1, 0.001f)); // boş slot (R10)
+                Image slot = UiKit.Box("Slot_" + i, rackGrid, new Color(1, 1, 1, 0.001f)); // boş slot
                 DropTarget target = slot.gameObject.AddComponent<DropTarget>();
                 target.kind = DropKind.RackSlot;
                 target.index = i;
@@ -416,7 +416,7 @@ namespace Okey17.UI
                         pointer = g;
                     }
                 }
-                // İşlek taş yalnız yardımlı modda işaretlenir (R35); ters çevrilmiş
+                // İşlek taş yalnız yardımlı modda işaretlenir; ters çevrilmiş
                 // taşın ön yüzü gösterilmez.
                 bool islek = v.config.assisted && TileLogic.IsIslek(t, v.melds, v.okey, v.indicator.num);
                 bool flipped = flippedTiles.Contains(tileId);
@@ -444,7 +444,7 @@ namespace Okey17.UI
                 drag.tileId = tileId; drag.slot = i;
                 drag.began = OnDragBegan; drag.moved = OnDragMoved; drag.ended = OnDragEnded;
                 drag.clicked = OnRackTileClicked;
-                drag.held = OnTileHeld; drag.released = OnTileReleased; // basılı tut → ön yüz (R35)
+                drag.held = OnTileHeld; drag.released = OnTileReleased; // basılı tut → ön yüz
             }
         }
 
