@@ -359,7 +359,7 @@ namespace Okey17.Game
         /// naturals in number order with jokers filling the missing numbers.
         /// Returns the side ("start" or "end") and the ordered tile ids.
         /// </summary>
-        public static (string mult, int[] order) LayOffPlan(MeldView meld,
+        public static (string side, int[] order) LayOffPlan(MeldView meld,
             List<TileView> tiles, OkeyInfo okey, bool preferStart = false)
         {
             if (meld.kind != "run")
@@ -368,14 +368,14 @@ namespace Okey17.Game
             var (start, end) = RunRange(meld, okey);
             var jokers = tiles.Where(t => IsJoker(t, okey)).ToList();
             var natural = tiles.Where(t => !IsJoker(t, okey)).ToList();
-            string mult;
+            string side;
             if (natural.Count > 0)
-                mult = natural.All(t => Natural(t, okey).Value.num < start) ? "start" : "end";
+                side = natural.All(t => Natural(t, okey).Value.num < start) ? "start" : "end";
             else
-                mult = (preferStart && start > 1) || end >= 13 ? "start" : "end";
+                side = (preferStart && start > 1) || end >= 13 ? "start" : "end";
 
             List<TileView> all;
-            if (mult == "end")
+            if (side == "end")
             {
                 all = new List<TileView>();
                 var queue = new Queue<TileView>(jokers);
@@ -407,7 +407,7 @@ namespace Okey17.Game
                 }
                 while (queue.Count > 0) all.Insert(0, queue.Dequeue());
             }
-            return (mult, all.Select(t => t.id).ToArray());
+            return (side, all.Select(t => t.id).ToArray());
         }
     }
 }

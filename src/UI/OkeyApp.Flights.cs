@@ -27,7 +27,7 @@ namespace Okey17.UI
         private int lastTickSecond = -1;
         private int pendingDiscard = -1;
         private int lastDrawnId = -1;
-        private readonly List<(int key, RectTransform wrap)> groupGhost = new List<(int, RectTransform)>();
+        private readonly List<(int id, RectTransform rt)> groupGhost = new List<(int, RectTransform)>();
         private int lastClickTile = -1;         
         private readonly Dictionary<int, TileSpot> lastSpots = new Dictionary<int, TileSpot>();
         private readonly List<Tracked> rendered = new List<Tracked>();
@@ -66,7 +66,6 @@ namespace Okey17.UI
         class Tracked
         {
             public RectTransform rt;
-            public RectTransform panel => rt;
             public TileView t;
             public TileArea area;
             public int seat;
@@ -153,11 +152,11 @@ namespace Okey17.UI
             if (rack && rotatedTiles.Contains(r.t.id)) UpsideDown(flyer);
             flyer.anchorMin = flyer.anchorMax = new Vector2(0.5f, 0.5f);
             flyer.sizeDelta = to.size;
-            var igroup = Group(flyer);
-            igroup.blocksRaycasts = false;
+            var flyerGroup = Group(flyer);
+            flyerGroup.blocksRaycasts = false;
             var f = new Flight
             {
-                flyer = flyer, flyerGroup = igroup, target = target,
+                flyer = flyer, flyerGroup = flyerGroup, target = target,
                 from = from, to = to,
                 start = Time.time + delay,
                 dur = Mathf.Clamp(0.16f + dist / 3200f, 0.16f, 0.4f), 
@@ -171,17 +170,17 @@ namespace Okey17.UI
         {
             // A zero size means the source spot was never measured, so no decor flyer is made.
             if (from.size == Vector2.zero) return;
-            var dn = t == null
+            var widget = t == null
                 ? TileBack(dragLayer)
                 : TileWidget.Create(dragLayer, t, view.okey, from.size.x, from.size.y);
-            var flyer = dn.rectTransform;
+            var flyer = widget.rectTransform;
             flyer.anchorMin = flyer.anchorMax = new Vector2(0.5f, 0.5f);
             flyer.sizeDelta = from.size;
-            var fg = Group(flyer);
-            fg.blocksRaycasts = false;
+            var flyerGroup = Group(flyer);
+            flyerGroup.blocksRaycasts = false;
             // Decor flyers shrink to half their size while they fade.
             to.size = from.size * 0.5f;
-            var f = new Flight { flyer = flyer, flyerGroup = fg, from = from, to = to,
+            var f = new Flight { flyer = flyer, flyerGroup = flyerGroup, from = from, to = to,
                 start = Time.time, dur = 0.38f, decor = true };
             StepFlight(f, 0f);
             decorFlights.Add(f);

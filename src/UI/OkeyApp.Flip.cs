@@ -20,7 +20,7 @@ namespace Okey17.UI
         /// </summary>
         IEnumerator FlipAnim(int tileId)
         {
-            RectTransform FacePanel() { var fv = cardViews.GetValueOrDefault(tileId); return fv != null ? fv.panel : null; }
+            RectTransform FacePanel() { var fv = cardViews.GetValueOrDefault(tileId); return fv != null ? fv.rt : null; }
             var panel = FacePanel();
             float t = 0f;
             while (panel != null && t < FlipHalf)

@@ -7,7 +7,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Okey17.Net;
 using Okey17.Game;
-using TL = Okey17.Game.TileLogic;
 
 namespace Okey17.UI
 {
@@ -41,9 +40,9 @@ namespace Okey17.UI
             }
             else
             {
-                TileView view = item.source == DragSource.Rack ? HandById()[item.tileId] : LeftDiscardTile();
+                TileView tile = item.source == DragSource.Rack ? HandById()[item.tileId] : LeftDiscardTile();
                 ghostRt = (item.source == DragSource.Rack && flippedTiles.Contains(item.tileId) ? FlippedTile(dragLayer, TileW, TileH)
-                    : TileWidget.Create(dragLayer, view, this.view.okey, TileW, TileH, islek: ShowIslek(view)))
+                    : TileWidget.Create(dragLayer, tile, view.okey, TileW, TileH, islek: ShowIslek(tile)))
                     .rectTransform;
                 if (item.source == DragSource.Rack && rotatedTiles.Contains(item.tileId)) UpsideDown(ghostRt);
             }
@@ -253,7 +252,7 @@ namespace Okey17.UI
         /// inner tile, so holding an end tile still drags that single tile. Groups under 3 tiles
         /// that are not pairs are never moved whole.
         /// </summary>
-        TL.RackGroup MovableGroup(DragItem item)
+        TileLogic.RackGroup MovableGroup(DragItem item)
         {
             var g = rackGroups.FirstOrDefault(x => x.slots.Contains(item.slot));
             if (g == null || !g.Valid) return null;
@@ -264,7 +263,7 @@ namespace Okey17.UI
             return g;
         }
 
-        IEnumerable<Tracked> RackTilesOf(TL.RackGroup g) =>
+        IEnumerable<Tracked> RackTilesOf(TileLogic.RackGroup g) =>
             rendered.Where(r => r.area == TileArea.Rack && r.rt != null && g.tiles.Any(t => t.id == r.t.id));
 
         void OnTileHeld(DragItem item)
@@ -367,7 +366,7 @@ namespace Okey17.UI
             if (!HandById().TryGetValue(tileId, out var tile)) return;
 
             // Önce okey değiştirmeyi dene
-            int okeyAt = TL.SwapIndex(meld, tile, view.okey, view.indicator.num);
+            int okeyAt = TileLogic.SwapIndex(meld, tile, view.okey, view.indicator.num);
             // Swapping out an okey comes before laying off, so a tile that fits both is used for
             // the swap.
             if (okeyAt >= 0)
@@ -393,8 +392,8 @@ namespace Okey17.UI
             {
                 // A drop on the left half (negative dropX) asks the plan to add the tile at the
                 // meld's start.
-                var (kind, ids) = TL.LayOffPlan(meld, new List<TileView> { tile }, view.okey, dropX < 0f);
-                net.LayOff(meld.id, ids, kind);
+                var (side, ids) = TileLogic.LayOffPlan(meld, new List<TileView> { tile }, view.okey, dropX < 0f);
+                net.LayOff(meld.id, ids, side);
                 foreach (var x in ids) hiddenTiles.Add(x);
             }
         }
@@ -439,9 +438,9 @@ namespace Okey17.UI
         /// Only valid groups count as excluded, and one excluded tile is enough to exclude the
         /// whole group.
         /// </summary>
-        bool Excluded(TL.RackGroup g) => g.Valid && g.tiles.Any(t => excludedTiles.Contains(t.id));
+        bool Excluded(TileLogic.RackGroup g) => g.Valid && g.tiles.Any(t => excludedTiles.Contains(t.id));
 
-        void MakeCornerToggle(Image tile, TL.RackGroup g)
+        void MakeCornerToggle(Image tile, TileLogic.RackGroup g)
         {
             var mark = tile.transform.Find("Value");
             if (mark == null) return;
@@ -455,7 +454,7 @@ namespace Okey17.UI
             hit.raycastTarget = true;
             hit.gameObject.AddComponent<Button>().onClick.AddListener(() => ToggleExcluded(g));
         }
-        void ToggleExcluded(TL.RackGroup g)
+        void ToggleExcluded(TileLogic.RackGroup g)
         {
             if (Excluded(g)) foreach (var t in g.tiles) excludedTiles.Remove(t.id);
             else foreach (var t in g.tiles) excludedTiles.Add(t.id);
@@ -476,7 +475,7 @@ namespace Okey17.UI
         }
 
         bool ShowIslek(TileView t) =>
-            view != null && view.config.assisted && TL.IsIslek(t, view.melds, view.okey, view.indicator.num);
+            view != null && view.config.assisted && TileLogic.IsIslek(t, view.melds, view.okey, view.indicator.num);
 
         Image FlippedTile(Transform parent, float w, float h)
         {
@@ -523,23 +522,23 @@ namespace Okey17.UI
         /// </summary>
         int OpenNeed() => !view.config.doubling ? 51 : Math.Max(51, view.highestOpening + 1);
 
-        List<TL.RackGroup> SeriGroups() =>
+        List<TileLogic.RackGroup> SeriGroups() =>
             rackGroups.Where(g => (g.kind == "run" || g.kind == "set") && !Excluded(g)).ToList();
-        List<TL.RackGroup> PairGroups() =>
+        List<TileLogic.RackGroup> PairGroups() =>
             rackGroups.Where(g => g.kind == "pair" && !Excluded(g)).ToList();
 
         void OnOpen(string type)
         {
             var groups = type == "cift" ? PairGroups() : SeriGroups();
             if (groups.Count == 0) { Toast("Istakada yan yana dizilmiş geçerli per yok.", true); return; }
-            net.Open(type, groups.Select(TL.ToMeld).ToArray());
+            net.Open(type, groups.Select(TileLogic.ToMeld).ToArray());
         }
 
         void OnAddMeld()
         {
             var groups = MyOpened == "cift" ? PairGroups() : SeriGroups();
             if (groups.Count == 0) { Toast("Istakada indirilecek geçerli per yok.", true); return; }
-            foreach (var g in groups) net.AddMeld(TL.ToMeld(g));
+            foreach (var g in groups) net.AddMeld(TileLogic.ToMeld(g));
         }
 
         /// <summary>

@@ -190,15 +190,15 @@ namespace Okey17.UI
 
             // Açılmamışken seri/çift puanları ve açma eşiği; açıldıktan sonra
             // indirilecek puan gösterilir.
-            int runTiles = SeriGroups().Sum(g => g.value);
-            int pairTiles = PairGroups().Sum(g => g.value);
+            int runPoints = SeriGroups().Sum(g => g.value);
+            int pairPoints = PairGroups().Sum(g => g.value);
             // An empty MyOpened means the player has not opened yet.
             if (MyOpened == "")
-                groupsText.text = $"Seri {runTiles} · Çift {pairTiles} · Açmak için {OpenNeed()}";
+                groupsText.text = $"Seri {runPoints} · Çift {pairPoints} · Açmak için {OpenNeed()}";
             else
                 groupsText.text = MyOpened == "seri"
-                    ? (runTiles > 0 ? $"İndirilecek seri: {runTiles}" : "Açtın (seri)")
-                    : (pairTiles > 0 ? $"İndirilecek çift: {pairTiles}" : "Açtın (çift)");
+                    ? (runPoints > 0 ? $"İndirilecek seri: {runPoints}" : "Açtın (seri)")
+                    : (pairPoints > 0 ? $"İndirilecek çift: {pairPoints}" : "Açtın (çift)");
 
             // Değişmemiş alanda taş örgüleri yeniden kurulmaz; önceki izler yeniden eklenir.
             string currentMeldKey = MeldKey(v);
@@ -228,13 +228,13 @@ namespace Okey17.UI
             openSeriBtn.gameObject.SetActive(needOpen);
             openCiftBtn.gameObject.SetActive(needOpen);
             addMeldBtn.gameObject.SetActive(!needOpen);
-            UiKit.SetText(openSeriBtn, $"Seri Aç\n{runTiles}");
-            UiKit.SetText(openCiftBtn, $"Çift Aç\n{pairTiles}");
+            UiKit.SetText(openSeriBtn, $"Seri Aç\n{runPoints}");
+            UiKit.SetText(openCiftBtn, $"Çift Aç\n{pairPoints}");
             // In non-assisted mode the buttons stay active below the threshold and the server
             // decides whether opening is allowed.
-            openSeriBtn.interactable = PlayPhase && (runTiles >= OpenNeed() || !v.config.assisted);
-            openCiftBtn.interactable = PlayPhase && (pairTiles >= OpenNeed() || !v.config.assisted);
-            addMeldBtn.interactable = PlayPhase && (MyOpened == "seri" ? runTiles > 0 : pairTiles > 0);
+            openSeriBtn.interactable = PlayPhase && (runPoints >= OpenNeed() || !v.config.assisted);
+            openCiftBtn.interactable = PlayPhase && (pairPoints >= OpenNeed() || !v.config.assisted);
+            addMeldBtn.interactable = PlayPhase && (MyOpened == "seri" ? runPoints > 0 : pairPoints > 0);
             returnBtn.interactable = PlayPhase;
             UiKit.SetText(returnBtn, v.canUndo ? "İşlemeyi\nGeri Al" : "Geri Ver");
             arrangeSeriBtn.gameObject.SetActive(v.config.assisted);
@@ -297,12 +297,12 @@ namespace Okey17.UI
                 List<MeldView> rowMelds = v.melds.Where(m => m.owner == seat).ToList();
                 if (rowMelds.Count == 0) continue;
                 int tileCount = rowMelds.Sum(m => m.tiles.Length);
-                // Tiles shrink as a row fills: for example, 12 tiles get a height of 48 and a
-                // width of 65.28.
-                float tileH = tileCount <= 10 ? 58 : tileCount <= 16 ? 48 : tileCount <= 22 ? 40 : 34;
-                float tileW = tileH * 1.36f;
+                // Tiles shrink as a row fills: for example, 12 tiles get a width of 48 and a
+                // height of 65.28.
+                float tileW = tileCount <= 10 ? 58 : tileCount <= 16 ? 48 : tileCount <= 22 ? 40 : 34;
+                float tileH = tileW * 1.36f;
                 // Satır yüksekliği: taş boyu + dolgu.
-                float rowH = tileW + 16;
+                float rowH = tileH + 16;
 
                 Image row = UiKit.Round(UiKit.Box("Row_" + seat, meldContent,
                     relative == 0 ? new Color(1, 1, 1, 0.09f) : new Color(1, 1, 1, 0.04f)), 14);
@@ -359,10 +359,10 @@ namespace Okey17.UI
                     layout.padding = new RectOffset(5, 5, 5, 9);
                     // The width is sized to fit the tiles plus their 2-unit spacing and 10 units
                     // of padding, for example 3 tiles at 48 give 160.
-                    UiKit.Size(content, meld.tiles.Length * (tileH + 2) + 10, rowH);
+                    UiKit.Size(content, meld.tiles.Length * (tileW + 2) + 10, rowH);
                     foreach (TileView tile in meld.tiles)
                     {
-                        Image image = TileWidget.Create(content.transform, tile, v.okey, tileH, tileH * 1.36f);
+                        Image image = TileWidget.Create(content.transform, tile, v.okey, tileW, tileH);
                         image.raycastTarget = false; // dizi taşları ızgara sayılmaz
                         Track(image, tile, TileArea.Meld, seat);
                     }
@@ -399,7 +399,7 @@ namespace Okey17.UI
                 if (tileId < 0 || !byId.TryGetValue(tileId, out TileView t)) continue;
                 // Grup rengi, puan rozeti ve grubun ilk taşındaki çevirme düğmesi.
                 Color? flagColor = null; Color? edgeTint = null; string badge = null;
-                TileLogic.RackGroup pointer = null;
+                TileLogic.RackGroup toggleGroup = null;
                 if (slotGroup.TryGetValue(i, out TileLogic.RackGroup g))
                 {
                     bool gathering = g.tiles.Count >= 3; // toplanmıyorsa hiçbir şey uyarılmaz
@@ -413,33 +413,33 @@ namespace Okey17.UI
                     {
                         badge = muted ? "açma" : g.value.ToString();
                         if (muted) edgeTint = new Color(0.4f, 0.4f, 0.4f, 0.95f);
-                        pointer = g;
+                        toggleGroup = g;
                     }
                 }
                 // İşlek taş yalnız yardımlı modda işaretlenir; ters çevrilmiş
                 // taşın ön yüzü gösterilmez.
                 bool islek = v.config.assisted && TileLogic.IsIslek(t, v.melds, v.okey, v.indicator.num);
                 bool flipped = flippedTiles.Contains(tileId);
-                Image el = flipped ? FlippedTile(slot.transform, TileW, TileH)
+                Image image = flipped ? FlippedTile(slot.transform, TileW, TileH)
                     : TileWidget.Create(slot.transform, t, v.okey, TileW, TileH, flagColor, badge, false, islek, edgeTint);
                 // Flipped tiles still show group colours and badges, so grouping stays visible
                 // without the face.
-                if (flipped) TileWidget.AddGroupMarks(el, flagColor, badge, edgeTint);
-                if (pointer != null) MakeCornerToggle(el, pointer);
-                el.rectTransform.anchorMin = el.rectTransform.anchorMax = new Vector2(0.5f, 0.55f);
-                el.rectTransform.sizeDelta = new Vector2(TileW, TileH);
+                if (flipped) TileWidget.AddGroupMarks(image, flagColor, badge, edgeTint);
+                if (toggleGroup != null) MakeCornerToggle(image, toggleGroup);
+                image.rectTransform.anchorMin = image.rectTransform.anchorMax = new Vector2(0.5f, 0.55f);
+                image.rectTransform.sizeDelta = new Vector2(TileW, TileH);
                 // The selected tile is raised by 14 units.
-                el.rectTransform.anchoredPosition = selectedTile == tileId ? new Vector2(0, 14) : Vector2.zero;
-                if (rotatedTiles.Contains(tileId)) UpsideDown(el.transform);
-                Track(el, t, TileArea.Rack, v.you);
+                image.rectTransform.anchoredPosition = selectedTile == tileId ? new Vector2(0, 14) : Vector2.zero;
+                if (rotatedTiles.Contains(tileId)) UpsideDown(image.transform);
+                Track(image, t, TileArea.Rack, v.you);
                 // Highlighted only on our own turn, which matches the rack key.
                 if (tileId == lastDrawnId && MyTurn)
                 {
-                    Outline glow = el.gameObject.AddComponent<Outline>();
+                    Outline glow = image.gameObject.AddComponent<Outline>();
                     glow.effectColor = UiKit.Accent; glow.effectDistance = new Vector2(4, -4);
-                    el.color = new Color(UiKit.Accent.r, UiKit.Accent.g, UiKit.Accent.b, 0.9f);
+                    image.color = new Color(UiKit.Accent.r, UiKit.Accent.g, UiKit.Accent.b, 0.9f);
                 }
-                DragItem drag = el.gameObject.AddComponent<DragItem>();
+                DragItem drag = image.gameObject.AddComponent<DragItem>();
                 drag.source = DragSource.Rack;
                 drag.tileId = tileId; drag.slot = i;
                 drag.began = OnDragBegan; drag.moved = OnDragMoved; drag.ended = OnDragEnded;

@@ -74,10 +74,10 @@ namespace Okey17.UI
             }
             else if (t.fake)
             {
-                var said = UiKit.Label("Badge", whole.transform, "sahte",
+                var fakeLabel = UiKit.Label("Badge", whole.transform, "sahte",
                     Mathf.Max(11, Mathf.RoundToInt(h * 0.13f)), TextAnchor.MiddleCenter, new Color32(46, 125, 50, 255));
-                said.Bold();
-                said.rectTransform.Anchor(0, 0.06f, 1, 0.34f);
+                fakeLabel.Bold();
+                fakeLabel.rectTransform.Anchor(0, 0.06f, 1, 0.34f);
                 if (!islek)
                 {
                     dot.gameObject.SetActive(false);
@@ -108,15 +108,15 @@ namespace Okey17.UI
             }
             if (!string.IsNullOrEmpty(cornerText))
             {
-                var boi = UiKit.Box("Value", tile.transform, cornerColor ?? new Color32(27, 94, 32, 240)).Round(13f);
-                boi.rectTransform.Anchor(0, 1, 0, 1);
+                var badge = UiKit.Box("Value", tile.transform, cornerColor ?? new Color32(27, 94, 32, 240)).Round(13f);
+                badge.rectTransform.Anchor(0, 1, 0, 1);
                 // The pivot is at the bottom-left, so the badge sits above the top-left corner,
                 // shifted 4 px out and 2 px up.
-                boi.rectTransform.pivot = new Vector2(0, 0);
-                boi.rectTransform.sizeDelta = new Vector2(46, 26);
-                boi.rectTransform.anchoredPosition = new Vector2(-4, 2);
-                boi.raycastTarget = false;
-                var v = UiKit.Label("Text", boi.transform, cornerText, 18, TextAnchor.MiddleCenter, Color.white);
+                badge.rectTransform.pivot = new Vector2(0, 0);
+                badge.rectTransform.sizeDelta = new Vector2(46, 26);
+                badge.rectTransform.anchoredPosition = new Vector2(-4, 2);
+                badge.raycastTarget = false;
+                var v = UiKit.Label("Text", badge.transform, cornerText, 18, TextAnchor.MiddleCenter, Color.white);
                 v.rectTransform.Anchor(0, 0, 1, 1);
                 v.Bold();
             }

@@ -107,12 +107,12 @@ namespace Okey17.Tests
             Assert.Equal(("end", $"{Joker.id},{b9.id}"), Plan(TileLogic.LayOffPlan(run, L(b9, Joker), Okey)));
             var b3 = T("blue", 3);
             Assert.Equal(("start", $"{b3.id},{Joker.id}"), Plan(TileLogic.LayOffPlan(run, L(Joker, b3), Okey)));
-            Assert.Equal("start", TileLogic.LayOffPlan(run, L(Joker), Okey, preferStart: true).mult);
-            Assert.Equal("end", TileLogic.LayOffPlan(run, L(Joker), Okey).mult);
+            Assert.Equal("start", TileLogic.LayOffPlan(run, L(Joker), Okey, preferStart: true).side);
+            Assert.Equal("end", TileLogic.LayOffPlan(run, L(Joker), Okey).side);
             var high = new MeldView { kind = "run", tiles = new[] { T("blue", 11), T("blue", 12), T("blue", 13) } };
-            Assert.Equal("start", TileLogic.LayOffPlan(high, L(Joker), Okey).mult);
+            Assert.Equal("start", TileLogic.LayOffPlan(high, L(Joker), Okey).side);
             var set = new MeldView { kind = "set", tiles = new[] { T("red", 7), T("blue", 7), T("yellow", 7) } };
-            Assert.Equal("end", TileLogic.LayOffPlan(set, L(Joker), Okey, preferStart: true).mult);
+            Assert.Equal("end", TileLogic.LayOffPlan(set, L(Joker), Okey, preferStart: true).side);
         }
 
         [Fact]
