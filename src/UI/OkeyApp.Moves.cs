@@ -181,14 +181,14 @@ namespace Okey17.UI
         }
 
         /// <summary>
-        /// Shifts tiles only within the target's row (unit..end, PerRow cells), so a tile never
+        /// Shifts tiles only within the target's row (rowStart..end, PerRow cells), so a tile never
         /// spills into another row; if the row has no free cell, falls back to swapping with the
         /// target.
         /// </summary>
         void InsertInRack(int from, int target, bool after)
         {
-            int unit = target / PerRow * PerRow;    // yalnızca aynı satırın içinde
-            int end = unit + PerRow - 1;
+            int rowStart = target / PerRow * PerRow;    // yalnızca aynı satırın içinde
+            int end = rowStart + PerRow - 1;
             int taken = slots[from];
             slots[from] = -1;
 
@@ -196,7 +196,7 @@ namespace Okey17.UI
             if (dest <= end && slots[dest] < 0) { slots[dest] = taken; return; }
 
             // Diğer taşları bitişik tutarak sıra numaralarını hücreye göre değiştirmemiş oluruz.
-            if (from >= unit && from <= end)
+            if (from >= rowStart && from <= end)
             {
                 if (from < dest)
                 {
@@ -227,7 +227,7 @@ namespace Okey17.UI
                 }
             // No room to the right: look left for an empty cell and pull the run left, which puts
             // the tile just before dest instead of at dest.
-            for (int i = dest - 1; i >= unit; i--)
+            for (int i = dest - 1; i >= rowStart; i--)
                 if (slots[i] < 0)
                 {
                     for (int j = i; j < dest - 1; j++) slots[j] = slots[j + 1];
@@ -296,13 +296,13 @@ namespace Okey17.UI
             groupGhost.Clear();
             for (int i = 0; i < g.tiles.Count; i++)
             {
-                var gg = (flippedTiles.Contains(g.tiles[i].id) ? FlippedTile(ghost, TileW, TileH)
+                var ghostTile = (flippedTiles.Contains(g.tiles[i].id) ? FlippedTile(ghost, TileW, TileH)
                     : TileWidget.Create(ghost, g.tiles[i], view.okey, TileW, TileH, islek: ShowIslek(g.tiles[i]))).rectTransform;
-                if (rotatedTiles.Contains(g.tiles[i].id)) UpsideDown(gg);
-                gg.anchorMin = gg.anchorMax = new Vector2(0.5f, 0.5f);
-                gg.sizeDelta = new Vector2(TileW, TileH);
-                gg.anchoredPosition = new Vector2((i - groupGrab) * 90, 0f);
-                groupGhost.Add((g.tiles[i].id, gg));
+                if (rotatedTiles.Contains(g.tiles[i].id)) UpsideDown(ghostTile);
+                ghostTile.anchorMin = ghostTile.anchorMax = new Vector2(0.5f, 0.5f);
+                ghostTile.sizeDelta = new Vector2(TileW, TileH);
+                ghostTile.anchoredPosition = new Vector2((i - groupGrab) * 90, 0f);
+                groupGhost.Add((g.tiles[i].id, ghostTile));
             }
             var cg = ghost.gameObject.AddComponent<CanvasGroup>();
             cg.blocksRaycasts = false;
@@ -316,8 +316,8 @@ namespace Okey17.UI
             int n = from.Count;
             int row = target / PerRow;
             // Start of the destination span keeps the grabbed tile under the pointer, clamped so
-            // all n tiles stay inside one row. E.g. PerRow=13, target=14, groupGrab=2, n=3: 12 is
-            // clamped up to 13, so slots 13..15 are used.
+            // all n tiles stay inside one row. E.g. PerRow=15, target=16, groupGrab=2, n=3: 14 is
+            // clamped up to 15, so slots 15..17 are used.
             int dest0 = Mathf.Clamp(target - groupGrab, row * PerRow, (row + 1) * PerRow - n);
             var dest = Enumerable.Range(dest0, n).ToList();
             var moving = from.Select(s => slots[s]).ToList();
